@@ -153,6 +153,12 @@ namespace FlashUtility
 
             // Worker thread function
             bw.DoWork += this.bw_DoWork;
+            // Runs on the UI thread once the worker has ended, whether it failed or not.
+            bw.RunWorkerCompleted += (s, args) =>
+            {
+                this.patching = false;
+                this.EnableButtons();
+            };
             bw.RunWorkerAsync();
         }
 
