@@ -21,12 +21,14 @@ namespace FlashUtility
             // pipe would block while this thread waits for it to exit.
             psi.CreateNoWindow = true;
 
-            Process pr = new Process { StartInfo = psi };
-            pr.Start();
-            string output = pr.StandardOutput.ReadToEnd();
-            pr.WaitForExit();
+            using (Process pr = new Process { StartInfo = psi })
+            {
+                pr.Start();
+                string output = pr.StandardOutput.ReadToEnd();
+                pr.WaitForExit();
 
-            return output;
+                return output;
+            }
         }
     }
 }

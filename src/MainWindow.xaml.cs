@@ -156,6 +156,11 @@ namespace FlashUtility
             // Runs on the UI thread once the worker has ended, whether it failed or not.
             bw.RunWorkerCompleted += (s, args) =>
             {
+                if (args.Error != null)
+                {
+                    this.UpdateLog("\nError: " + args.Error.Message);
+                }
+
                 this.patching = false;
                 this.EnableButtons();
             };
@@ -206,10 +211,10 @@ namespace FlashUtility
             // The worker thread cannot read the TextBox directly, so the read is marshalled to the
             // UI thread.
             string winSrc = this.Dispatcher.Invoke(new Func<string>(this.GetSrc));
-            // Plain concatenation, so the source text must end with a separator: "E:\" gives
-            // "E:\sources\install.wim", while "E:\Win" gives "E:\Winsources\install.wim".
-            string winPath = (winSrc + InstallWim);
-            string bootPath = (winSrc + BootWim);
+            // Path.Combine adds the separator when the source has none: "E:\" and "E:\Win" give
+            // "E:\sources\install.wim" and "E:\Win\sources\install.wim".
+            string winPath = Path.Combine(winSrc, InstallWim);
+            string bootPath = Path.Combine(winSrc, BootWim);
 
             // DismInitialize must succeed before any other DISM call.
             if (!this.initialize())
@@ -223,6 +228,7 @@ namespace FlashUtility
             // Get image info for x86 or x64 drivers
             if (!this.imageInfo(winPath, out ImageNames, out numImages, out arch))
             {
+                DismShutdown();
                 return;
             }
 
@@ -237,6 +243,7 @@ namespace FlashUtility
                 // The first failing image stops the rest, boot.wim included.
                 if (!this.injectImage(winPath, winMountPath, (uint)i, arch))
                 {
+                    DismShutdown();
                     return;
                 }
             }
@@ -250,8 +257,12 @@ namespace FlashUtility
             // Only index 2 of boot.wim is patched, using the architecture read from install.wim.
             if (!this.injectImage(bootPath, winMountPath, 2, arch))
             {
+                DismShutdown();
                 return;
             }
+
+            // Every DISM call has been made, so a later run can initialize DISM again.
+            DismShutdown();
 
             // Cleanup
             if (Directory.Exists(winMountPath))
@@ -399,6 +410,9 @@ namespace FlashUtility
                 ImageNames[i] = structImages[i].ImageDescription;
             }
 
+            // The records have been copied, so the buffer that DISM allocated is released.
+            DismDelete(ImageInfo);
+
             // Use the architecture of the last image
             archOut = structImages[NumberImages - 1].Architecture;
             ImageNamesOut = ImageNames;
@@ -515,9 +529,8 @@ namespace FlashUtility
             }
 
             // On success the session is also closed and the image unmounted, so the next index can
-            // mount into the same folder.
-            this.cleanup(Session, MountPath);
-            return true;
+            // mount into the same folder; if either step fails, the image counts as failed.
+            return !this.cleanup(Session, MountPath);
         }
 
         /// <summary>
@@ -730,8 +743,10 @@ namespace FlashUtility
         private void SrcBtn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             FolderBrowserDialog folderBrowser = new FolderBrowserDialog();
-            folderBrowser.ShowDialog();
-            this.SrcTxtBox.Text = folderBrowser.SelectedPath;
+            if (folderBrowser.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                this.SrcTxtBox.Text = folderBrowser.SelectedPath;
+            }
         }
 
         private delegate void ProgressCallback(long position, long total);

@@ -85,10 +85,22 @@ namespace DismApi
         public static extern int DismInitialize(DismLogLevel LogLevel, string LogFilePath, string ScratchDirectory);
 
         /// <summary>
+        /// Shuts the DISM API down again, so that a later DismInitialize can succeed.
+        /// </summary>
+        [DllImport(DismDll)]
+        public static extern int DismShutdown();
+
+        /// <summary>
         /// Gets the descriptions of all images in a Windows image file.
         /// </summary>
         [DllImport(DismDll, CharSet = CharSet.Unicode)]
         public static extern int DismGetImageInfo(string ImageFilePath, out IntPtr ImageInfo, out uint Count);
+
+        /// <summary>
+        /// Releases memory that a DISM call has allocated, such as the records of DismGetImageInfo.
+        /// </summary>
+        [DllImport(DismDll)]
+        public static extern int DismDelete(IntPtr DismStructure);
 
         /// <summary>
         /// Mounts an image of a Windows image file into a folder.
