@@ -17,13 +17,13 @@ namespace FlashUtility
             ProcessStartInfo psi = new ProcessStartInfo("cmd", cmd);
             psi.RedirectStandardOutput = true;
             psi.UseShellExecute = false;
-            // Read all output before WaitForExit, because a child that fills the redirected output
-            // pipe would block while this thread waits for it to exit.
             psi.CreateNoWindow = true;
 
             using (Process pr = new Process { StartInfo = psi })
             {
                 pr.Start();
+                // Read all output before WaitForExit, because a child that fills the redirected
+                // output pipe would block while this thread waits for it to exit.
                 string output = pr.StandardOutput.ReadToEnd();
                 pr.WaitForExit();
 
