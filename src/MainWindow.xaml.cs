@@ -98,7 +98,7 @@ namespace FlashUtility
                 if (System.Windows.MessageBox.Show(
                     "Exiting during the patching proccess can corrupt the Windows image.\n" +
                     "Are you want to cancel patching?",
-                    string.Format("Cancel Confirmation"),
+                    "Cancel Confirmation",
                     MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     e.Cancel = false;
@@ -500,15 +500,14 @@ namespace FlashUtility
                 this.UpdateLog("\nCommitting image...");
             }));
 
-            var handle = default(IntPtr);
             // Zero handles mean no cancel event and no progress callback, so the call blocks until
             // the commit finishes.
             status = DismCommitImage(
                 Session,
                 0,
-                handle,
+                default(IntPtr),
                 null,
-                handle);
+                default(IntPtr));
 
             if (status != 0)
             {
@@ -740,7 +739,7 @@ namespace FlashUtility
         }
 
         // File browser UI
-        private void SrcBtn_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void SrcBtn_Click(object sender, RoutedEventArgs e)
         {
             FolderBrowserDialog folderBrowser = new FolderBrowserDialog();
             if (folderBrowser.ShowDialog() == System.Windows.Forms.DialogResult.OK)
